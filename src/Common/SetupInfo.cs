@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Runtime.CompilerServices;
+using System.Text;
 using System.Management;
 using PrintSetup.Models;
 using PrintSetup.Until;
@@ -237,6 +240,8 @@ namespace PrintSetup.Common
 
         public string url { get; set; } // 账户 或 Config  的下载地址
 
+        public string SemHost { get; set; } = "https://sem.camoryapps.com/"; // SEM 服务地址
+
         private void SaveHostExperimentValue(string fileName, string value) {
             try {
                 string path = Utils.CreatUserRoleFilePath(fileName, Role_OutermostFolder);
@@ -246,7 +251,20 @@ namespace PrintSetup.Common
         }
 
         public void LoadChangeLanuage() {
-
+            // 读取已保存的语言选择，不在列表中时保持当前语言
+            try {
+                string path = Utils.CreatUserRoleFilePath(Help.SettingService.LanguageFileName, Role_OutermostFolder);
+                if (!File.Exists(path)) {
+                    return;
+                }
+                string saved = File.ReadAllText(path, Encoding.UTF8).Trim();
+                var language = GetLaunageChangeLocationData().FirstOrDefault(item => item.Language == saved);
+                if (language != null) {
+                    LangCode = language.Code;
+                    UICulture_Name = language.Language;
+                }
+            } catch {
+            }
         }
 
         public List<PrintSetup.ViewModel.ArchiveLanguage> GetLaunageChangeLocationData() {

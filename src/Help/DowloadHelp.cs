@@ -11,7 +11,7 @@ namespace PrintSetup.Help
     {
         private static async Task<string> GetDowloadJson(string exeName)
         {
-            string baseUrl = "https://sem.camoryapps.com/";
+            string baseUrl = SetupInfo.Current.SemHost;
             string endpoint = "pull/record/getDownloadUrl";
             var parameters = new { exeName = exeName };
             ApiHelper apiHelper = new ApiHelper(baseUrl);
