@@ -333,8 +333,8 @@ namespace PrintSetup.Help
         }
 
         /// <summary>
-        /// Null or empty input returns "". A 500-char string is returned unchanged, but a 501-char
-        /// string comes back cut to 499 chars.
+        /// Null or empty input returns "". A 500-char string is returned unchanged, and a longer
+        /// string comes back cut to 500 chars.
         /// </summary>
         public static string ClipStringToShort(object msg)
         {
@@ -343,7 +343,7 @@ namespace PrintSetup.Help
                 string tempMsg = msg?.ToString();
                 if (!string.IsNullOrEmpty(tempMsg))
                 {
-                    return tempMsg.Length > 500 ? tempMsg.Substring(0, 499) : tempMsg;
+                    return tempMsg.Length > 500 ? tempMsg.Substring(0, 500) : tempMsg;
                 }
                 return "";
             }

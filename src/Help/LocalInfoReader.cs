@@ -351,7 +351,7 @@ namespace PrintSetup.Help
                 //获取所有网卡信息
                 NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
                 // 遍历每一个网络接口
-                string[] virtualOrSoftMacAddress = { "000569", "000C29", "005056", "001c14", "001C42", "0003FF", "000F4B", "00163E", "080027" };
+                string[] virtualOrSoftMacAddress = { "000569", "000C29", "005056", "001C14", "001C42", "0003FF", "000F4B", "00163E", "080027" };
                 foreach (var netWork in interfaces)
                 {
                     if (netWork.OperationalStatus == OperationalStatus.Up)
