@@ -74,10 +74,7 @@ namespace SemServer
                 {
                     body = reader.ReadToEnd();
                 }
-                lock (this)
-                {
-                    File.AppendAllText(EventsPath, body.Replace("\r", "").Replace("\n", "") + "\n");
-                }
+                File.AppendAllText(EventsPath, body.Replace("\r", "").Replace("\n", "") + "\n");
                 Write(response, "{\"Succ\":true}");
                 return;
             }
