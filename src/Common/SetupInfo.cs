@@ -242,7 +242,7 @@ namespace PrintSetup.Common
 
         public string SemHost { get; set; } = "https://sem.camoryapps.com/"; // SEM 服务地址
 
-        private void SaveHostExperimentValue(string fileName, string value) {
+        internal void SaveHostExperimentValue(string fileName, string value) {
             try {
                 string path = Utils.CreatUserRoleFilePath(fileName, Role_OutermostFolder);
                 Utils.TxtFileOverwrite(path, value ?? "");

@@ -1,5 +1,4 @@
 using PrintSetup.Common;
-using PrintSetup.Until;
 using System;
 
 namespace PrintSetup.Help
@@ -28,11 +27,7 @@ namespace PrintSetup.Help
             set
             {
                 language = value;
-                // 保存到 language.txt，下次启动由 SetupInfo.LoadChangeLanuage 读取
-                try {
-                    Utils.TxtFileOverwrite(Utils.CreatUserRoleFilePath(LanguageFileName, SetupInfo.Current.Role_OutermostFolder), value ?? "");
-                } catch {
-                }
+                SetupInfo.Current.SaveHostExperimentValue(LanguageFileName, value); // 保存到 language.txt，下次启动由 SetupInfo.LoadChangeLanuage 读取
             }
         }
     }

@@ -59,11 +59,11 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass : ManagementObject
+    public class ManagementClass
     {
         private readonly string className;
 
-        public ManagementClass(string path) : base(new Dictionary<string, object>())
+        public ManagementClass(string path)
         {
             className = path;
         }
