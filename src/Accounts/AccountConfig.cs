@@ -34,31 +34,31 @@ namespace PrintSetup.Accounts
             {
                 // 创建HTTP请求
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                long totalBytes = response.ContentLength;
-
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 // 获取响应流
-                Stream responseStream = response.GetResponseStream();
-
+                using (Stream responseStream = response.GetResponseStream())
                 // 创建本地文件流
-                Stream fileStream = new FileStream(locationPath, FileMode.Create);
-
-                // 读取并写入文件
-                long totalBytesRead = 0L;
-                byte[] buffer = new byte[2048];
-                int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
-                while (bytesRead > 0)
+                using (Stream fileStream = new FileStream(locationPath, FileMode.Create))
                 {
-                    totalBytesRead += bytesRead;
+                    long totalBytes = response.ContentLength;
 
-                    fileStream.Write(buffer, 0, bytesRead);
+                    // 读取并写入文件
+                    long totalBytesRead = 0L;
+                    byte[] buffer = new byte[2048];
+                    int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                    while (bytesRead > 0)
+                    {
+                        totalBytesRead += bytesRead;
 
-                    bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                        fileStream.Write(buffer, 0, bytesRead);
+
+                        bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                    }
+
+                    // 关闭流
+                    fileStream.Close();
+                    responseStream.Close();
                 }
-
-                // 关闭流
-                fileStream.Close();
-                responseStream.Close();
 
                 downLoadOver();
             }
@@ -157,31 +157,31 @@ namespace PrintSetup.Accounts
                 {
                     // 创建HTTP请求
                     HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.GrayUrl);
-                    HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                    long totalBytes = response.ContentLength;
-
+                    using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     // 获取响应流
-                    Stream responseStream = response.GetResponseStream();
-
+                    using (Stream responseStream = response.GetResponseStream())
                     // 创建本地文件流
-                    Stream fileStream = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create);
-
-                    // 读取并写入文件
-                    long totalBytesRead = 0L;
-                    byte[] buffer = new byte[2048];
-                    int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
-                    while (bytesRead > 0)
+                    using (Stream fileStream = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create))
                     {
-                        totalBytesRead += bytesRead;
+                        long totalBytes = response.ContentLength;
 
-                        fileStream.Write(buffer, 0, bytesRead);
+                        // 读取并写入文件
+                        long totalBytesRead = 0L;
+                        byte[] buffer = new byte[2048];
+                        int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                        while (bytesRead > 0)
+                        {
+                            totalBytesRead += bytesRead;
 
-                        bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                            fileStream.Write(buffer, 0, bytesRead);
+
+                            bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                        }
+
+                        // 关闭流
+                        fileStream.Close();
+                        responseStream.Close();
                     }
-
-                    // 关闭流
-                    fileStream.Close();
-                    responseStream.Close();
 
                     // 下载完成 进行 灰度 匹配
                     if (File.Exists(SetupInfo.Current.GrayRoleLocationPath))
@@ -200,7 +200,12 @@ namespace PrintSetup.Accounts
             }
             catch (Exception ex)
             {
-
+                // 下载中断或文件残缺：删除本地灰度文件，下次重新下载
+                try
+                {
+                    File.Delete(SetupInfo.Current.GrayRoleLocationPath);
+                }
+                catch (Exception) { }
             }
         }
 
@@ -209,30 +214,31 @@ namespace PrintSetup.Accounts
             try {
                 // 创建HTTP请求
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(SetupInfo.Current.url);
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                long totalBytes = response.ContentLength;
-
+                using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                 // 获取响应流
-                Stream responseStream = response.GetResponseStream();
+                using (Stream responseStream = response.GetResponseStream())
                 // 创建本地文件流
-                Stream fileStream = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create);
-
-                // 读取并写入文件
-                long totalBytesRead = 0L;
-                byte[] buffer = new byte[2048];
-                int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
-                while (bytesRead > 0)
+                using (Stream fileStream = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create))
                 {
-                    totalBytesRead += bytesRead;
+                    long totalBytes = response.ContentLength;
 
-                    fileStream.Write(buffer, 0, bytesRead);
+                    // 读取并写入文件
+                    long totalBytesRead = 0L;
+                    byte[] buffer = new byte[2048];
+                    int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                    while (bytesRead > 0)
+                    {
+                        totalBytesRead += bytesRead;
 
-                    bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                        fileStream.Write(buffer, 0, bytesRead);
+
+                        bytesRead = responseStream.Read(buffer, 0, buffer.Length);
+                    }
+
+                    // 关闭流
+                    fileStream.Close();
+                    responseStream.Close();
                 }
-
-                // 关闭流
-                fileStream.Close();
-                responseStream.Close();
 
                 if (File.Exists(SetupInfo.Current.AccountLocationPath))
                 {

@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using PrintSetup.Accounts;
@@ -51,6 +54,24 @@ namespace PrintSetup.Tests
                 ""ab_config"": [ { ""a"": ""0"" }, { ""b"": ""1"" } ],
                 ""version"": { ""a"": ""1.0.1"", ""a-name"": ""Setup-a.exe"", ""b"": ""1.0.2"", ""b-name"": ""Setup-b.exe"", ""b-host"": ""BASE/cdn/"" } } }");
             string[] urls = { server.BaseUrl + "config/gray.json", "http://127.0.0.1:1/config/gray.json" };
+
+            // 下载中途断开：残缺的文件不能留作本地缓存
+            var drop = new TcpListener(IPAddress.Loopback, 0);
+            drop.Start();
+            var dropping = new Thread(() =>
+            {
+                using (TcpClient client = drop.AcceptTcpClient())
+                {
+                    client.GetStream().Read(new byte[4096], 0, 4096);
+                    byte[] part = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 1000\r\n\r\n{ \"config\": {");
+                    client.GetStream().Write(part, 0, part.Length);
+                }
+            });
+            dropping.Start();
+            SetupInfo.Current.Init(info => info.GrayUrl = "http://127.0.0.1:" + ((IPEndPoint)drop.LocalEndpoint).Port + "/config/gray.json");
+            AccountConfig.DownLoadAppConfig();
+            dropping.Join();
+            drop.Stop();
 
             foreach (string url in urls)
             {
