@@ -9,12 +9,11 @@ namespace PrintSetup.Help
 {
     public class ApiHelper
     {
-        private readonly HttpClient _httpClient;
+        private static readonly HttpClient _httpClient = new HttpClient();
         private readonly string _baseUrl;
 
         public ApiHelper(string baseUrl)
         {
-            _httpClient = new HttpClient();
             _baseUrl = baseUrl;
         }
 
