@@ -30,8 +30,9 @@ namespace PrintSetup.Help
             {
                 if (localInfoReader == null)
                 {
-                    localInfoReader = new LocalInfoReader();
-                    localInfoReader.ReadInfo();
+                    LocalInfoReader reader = new LocalInfoReader();
+                    reader.ReadInfo();
+                    localInfoReader = reader;
                 }
                 return localInfoReader;
             }
@@ -143,22 +144,28 @@ namespace PrintSetup.Help
                 "Select " + wmiObjProperty + " FROM " + wmiObjName + " where " + condition;
             try
             {
-                var searcher = new ManagementObjectSearcher(wmiScope, readcmd);
-                var result = searcher.Get();
-                T resultValue = default;
-                // Returns the first instance whose property is non-null. The unboxing cast needs
-                // the exact WMI type (ulong for memory, uint for screen sizes), otherwise the
-                // default comes back. No match also yields the default. Exceptions other than the
-                // two caught here propagate into ReadInfo.
-                foreach (ManagementObject obj in result)
+                using (var searcher = new ManagementObjectSearcher(wmiScope, readcmd))
+                using (var result = searcher.Get())
                 {
-                    var temp = obj[wmiObjProperty];
-                    if (temp == null) continue;
-                    resultValue = (T)temp;
-                    obj.Dispose();
+                    T resultValue = default;
+                    // Returns the first instance whose property is non-null. The unboxing cast needs
+                    // the exact WMI type (ulong for memory, uint for screen sizes), otherwise the
+                    // default comes back. No match also yields the default. Exceptions other than the
+                    // two caught here propagate into ReadInfo.
+                    foreach (ManagementObject obj in result)
+                    {
+                        var temp = obj[wmiObjProperty];
+                        if (temp == null)
+                        {
+                            obj.Dispose();
+                            continue;
+                        }
+                        resultValue = (T)temp;
+                        obj.Dispose();
+                        return resultValue;
+                    }
                     return resultValue;
                 }
-                return resultValue;
             }
             catch (ManagementException)
             {
@@ -269,15 +276,20 @@ namespace PrintSetup.Help
             // "".
             try
             {
-                ManagementClass myCimobject = new ManagementClass("Win32_Processor");
-                ManagementObjectCollection mobjCollection = myCimobject.GetInstances();
-                string identificationCode = null;
-                foreach (ManagementObject obj in mobjCollection)
+                using (ManagementClass myCimobject = new ManagementClass("Win32_Processor"))
+                using (ManagementObjectCollection mobjCollection = myCimobject.GetInstances())
                 {
-                    identificationCode = obj.Properties["ProcessorId"].Value.ToString();
-                    return identificationCode;
+                    string identificationCode = null;
+                    foreach (ManagementObject obj in mobjCollection)
+                    {
+                        using (obj)
+                        {
+                            identificationCode = obj.Properties["ProcessorId"].Value.ToString();
+                            return identificationCode;
+                        }
+                    }
+                    return "";
                 }
-                return "";
             }
             catch (Exception)
             {

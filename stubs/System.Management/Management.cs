@@ -59,7 +59,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private readonly string className;
 
@@ -72,9 +72,13 @@ namespace System.Management
         {
             return new ManagementObjectCollection(Win32Classes.Instances(className));
         }
+
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private readonly List<ManagementObject> objects;
 
@@ -86,6 +90,10 @@ namespace System.Management
         public IEnumerator GetEnumerator()
         {
             return objects.GetEnumerator();
+        }
+
+        public void Dispose()
+        {
         }
     }
 
