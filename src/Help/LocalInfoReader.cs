@@ -221,8 +221,9 @@ namespace PrintSetup.Help
             {
                 SelectQuery query = new SelectQuery("select * from Win32_ComputerSystemProduct");
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                using (ManagementObjectCollection products = searcher.Get())
                 {
-                    foreach (ManagementBaseObject mo in searcher.Get())
+                    foreach (ManagementBaseObject mo in products)
                     {
                         using (mo)//使用后释放ManagementBaseObject资源
                         {
@@ -388,8 +389,9 @@ namespace PrintSetup.Help
                 {
                     SelectQuery query = new SelectQuery("select * from Win32_ComputerSystemProduct");
                     using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(query))
+                    using (ManagementObjectCollection products = searcher.Get())
                     {
-                        foreach (ManagementBaseObject mo in searcher.Get())
+                        foreach (ManagementBaseObject mo in products)
                         {
                             using (mo)//使用后释放ManagementBaseObject资源
                             {
