@@ -40,16 +40,11 @@ namespace PrintSetup.Accounts
                 // 创建本地文件流
                 using (Stream fileStream = new FileStream(locationPath, FileMode.Create))
                 {
-                    long totalBytes = response.ContentLength;
-
                     // 读取并写入文件
-                    long totalBytesRead = 0L;
                     byte[] buffer = new byte[2048];
                     int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                     while (bytesRead > 0)
                     {
-                        totalBytesRead += bytesRead;
-
                         fileStream.Write(buffer, 0, bytesRead);
 
                         bytesRead = responseStream.Read(buffer, 0, buffer.Length);
@@ -147,8 +142,8 @@ namespace PrintSetup.Accounts
                         // 按本地已保存的规则 重新计算下载地址
                         Dictionary<string, object> config = dic["config"] as Dictionary<string, object>;
                         Dictionary<string, object> versionDic = config["version"] as Dictionary<string, object>;
-                        Dictionary<string, string> versionDiconnb = versionDic.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
-                        InstallVersion.GetDownLoadURL(versionDiconnb, configStr, isGetDownLoad);
+                        Dictionary<string, string> versionStringDic = versionDic.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
+                        InstallVersion.GetDownLoadURL(versionStringDic, configStr, isGetDownLoad);
                         SetupInfo.Current.ConfigRole = configStr;
                     }
 
@@ -163,16 +158,11 @@ namespace PrintSetup.Accounts
                     // 创建本地文件流
                     using (Stream fileStream = new FileStream(SetupInfo.Current.GrayRoleLocationPath, FileMode.Create))
                     {
-                        long totalBytes = response.ContentLength;
-
                         // 读取并写入文件
-                        long totalBytesRead = 0L;
                         byte[] buffer = new byte[2048];
                         int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                         while (bytesRead > 0)
                         {
-                            totalBytesRead += bytesRead;
-
                             fileStream.Write(buffer, 0, bytesRead);
 
                             bytesRead = responseStream.Read(buffer, 0, buffer.Length);
@@ -220,16 +210,11 @@ namespace PrintSetup.Accounts
                 // 创建本地文件流
                 using (Stream fileStream = new FileStream(SetupInfo.Current.AccountLocationPath, FileMode.Create))
                 {
-                    long totalBytes = response.ContentLength;
-
                     // 读取并写入文件
-                    long totalBytesRead = 0L;
                     byte[] buffer = new byte[2048];
                     int bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                     while (bytesRead > 0)
                     {
-                        totalBytesRead += bytesRead;
-
                         fileStream.Write(buffer, 0, bytesRead);
 
                         bytesRead = responseStream.Read(buffer, 0, buffer.Length);
@@ -368,7 +353,6 @@ namespace PrintSetup.Accounts
                         }
                         else {
                             //  对配置进行  流量化
-                            object obj = config["ab_config"];
                             ArrayList ar = (ArrayList)config["ab_config"];
                             List<Dictionary<string, string>> ab_trafficArr = new List<Dictionary<string, string>>();
                             foreach (var item in ar) {
@@ -377,14 +361,14 @@ namespace PrintSetup.Accounts
                                 ab_trafficArr.Add(citem);
                             }
 
-                            rule = configeRoluTraffic(ab_trafficArr, true);
+                            rule = configRuleTraffic(ab_trafficArr, true);
                         }
                         Utils.TxtFileOverwrite(AccountConfig.locationRolePath, rule);
 
                         // 2 . 下载地址 安装版本 等等
                         Dictionary<string, object> versionDic = config["version"] as Dictionary<string, object>;
-                        Dictionary<string, string> versionDiconnb = versionDic.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
-                        GetDownLoadURL(versionDiconnb, rule, isGetDownLoad);
+                        Dictionary<string, string> versionStringDic = versionDic.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.ToString());
+                        GetDownLoadURL(versionStringDic, rule, isGetDownLoad);
 
                         SetupInfo.Current.ConfigRole = rule;
                     }
@@ -400,7 +384,7 @@ namespace PrintSetup.Accounts
 
 
         static Random random = new Random();
-        public static string configeRoluTraffic(List<Dictionary<string, string>> ab_config,bool isDownLinkRule = false)
+        public static string configRuleTraffic(List<Dictionary<string, string>> ab_config,bool isDownLinkRule = false)
         {
           string rule = "a";
             try {
@@ -412,20 +396,19 @@ namespace PrintSetup.Accounts
                     {
 
                         float floatValue = StrToFloat(item1.First().Value, isDownLinkRule);
-                        float fjeject = floatValue * 100;
-                        sum += (int)Math.Round(fjeject);
+                        float percentValue = floatValue * 100;
+                        sum += (int)Math.Round(percentValue);
                     }
 
                     // 生成 0 到 sum 之间的随机整数
-                     int randomNumber = random.Next(0, (int)sum);
+                     int randomNumber = random.Next(0, sum);
                    
                     int calcSum = 0;
                     foreach (Dictionary<string, string> item in ab_config)
                     {
                         float calcFloatValue = StrToFloat(item.First().Value, isDownLinkRule);
-                        // setpCalc
-                        float setpCalc = calcFloatValue * 100;
-                        calcSum += (int)Math.Round(setpCalc); // 比 默认的 保留个小数点。
+                        float calcPercentValue = calcFloatValue * 100;
+                        calcSum += (int)Math.Round(calcPercentValue); // 比 默认的 保留个小数点。
 
                         if (calcSum > randomNumber)
                         {

@@ -17,7 +17,7 @@ namespace PrintSetup.Tests
                 new Dictionary<string, string> { { "a", "0" } },
                 new Dictionary<string, string> { { "b", "1" } },
             };
-            Assert.Equal("b", InstallVersion.configeRoluTraffic(abConfig, true));
+            Assert.Equal("b", InstallVersion.configRuleTraffic(abConfig, true));
         }
 
         [Fact]
