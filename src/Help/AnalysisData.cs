@@ -46,9 +46,9 @@ namespace PrintSetup.Help
         private static string AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
         public static string AppChannelName = SetupInfo.Current.Platform.ToString();
         private static string SessionID = System.Guid.NewGuid().ToString();
-        private static Dictionary<string, object> StanderData = null;//默认参数
+        private static Dictionary<string, object> StandardData = null;//默认参数
         // 统计数据
-        private static int TotalEvnetCount = 0;
+        private static int TotalEventCount = 0;
 
         #endregion
         /// <summary>
@@ -58,14 +58,14 @@ namespace PrintSetup.Help
         /// </summary>
         public static Dictionary<string, object> GetAnalysisData(string eventName, Dictionary<string, object> eventParams)
         {
-            TotalEvnetCount += 1;
+            TotalEventCount += 1;
             eventParams.Add("active_tag", "yes");
-            eventParams.Add("totalCount", TotalEvnetCount.ToString());//事件计数
+            eventParams.Add("totalCount", TotalEventCount.ToString());//事件计数
 
             // Shallow copy: the top-level keys are new, but the nested "u", "a", "d" and "g"
             // dictionaries are shared with the cached data. Changes made by AddUserKid therefore
             // show up in every later package.
-            var dataPackage = new Dictionary<string, object>(GetStanderData());// 默认数据复制
+            var dataPackage = new Dictionary<string, object>(GetStandardData());// 默认数据复制
             dataPackage.Add("s", SessionID);
             dataPackage.Add("en", eventName);//事件名称
             // Converting the local time to an offset makes ToUnixTimeSeconds yield UTC-based
@@ -78,14 +78,14 @@ namespace PrintSetup.Help
         }
 
         //默认参数
-        private static Dictionary<string, object> GetStanderData()
+        private static Dictionary<string, object> GetStandardData()
         {
-            if (StanderData == null)
+            if (StandardData == null)
             {
                 // Device, app and geo values are frozen at the first call. "id" is the Base64 of
                 // the MAC text plus the app name, keeping only each char's low byte; for example,
                 // "AB" becomes bytes 0x41 0x42, which gives "QUI=".
-                StanderData = new Dictionary<string, object>
+                StandardData = new Dictionary<string, object>
                 {
                     { "u", GetUserInfoData() },
                     { "a", GetAppInfoData() },
@@ -98,7 +98,7 @@ namespace PrintSetup.Help
             // Runs on every call so CDN and SEM values that arrive after the first event still
             // reach "u".
             AddUserKid();
-            return StanderData;
+            return StandardData;
         }
 
         //app 信息
@@ -209,7 +209,7 @@ namespace PrintSetup.Help
         }
 
         /// <summary>
-        /// Patches the cached "u" dictionary and must run after StanderData exists; otherwise the
+        /// Patches the cached "u" dictionary and must run after StandardData exists; otherwise the
         /// exception is swallowed. host_ab and host_fail are overwritten on each call. SEM keys are
         /// copied only while "kid" is absent. Once kid is set, later SEM changes are ignored. If no
         /// keyword key is present, kid never gets set and the keys are recopied on every call.
@@ -218,7 +218,7 @@ namespace PrintSetup.Help
         {
             try
             {
-                StanderData.TryGetValue("u", out object userInfo);
+                StandardData.TryGetValue("u", out object userInfo);
                 var user_Info = userInfo as Dictionary<string, object>;
                 if (!string.IsNullOrEmpty(SetupInfo.Current.DownloadCdnRole) && !string.IsNullOrEmpty(SetupInfo.Current.DownLoadURL))
                 {
@@ -234,8 +234,8 @@ namespace PrintSetup.Help
                     {
                         // Spellings are checked in order and the first present key wins. If its
                         // value is null, kid stays unset.
-                        var kikValue = GetSemValue(new string[] { "keywordId", "keywordid", "KeyWordID" });
-                        if (kikValue != null) user_Info["kid"] = ClipStringToShort(kikValue);
+                        var kidValue = GetSemValue(new string[] { "keywordId", "keywordid", "KeyWordID" });
+                        if (kidValue != null) user_Info["kid"] = ClipStringToShort(kidValue);
 
                         if (SendNetPowerTools.SemDic.ContainsKey("groupid"))
                         {
@@ -262,7 +262,7 @@ namespace PrintSetup.Help
                             user_Info["fName"] = ClipStringToShort(SendNetPowerTools.SemDic["fName"]);
                         }
                     }
-                    StanderData["u"] = user_Info;
+                    StandardData["u"] = user_Info;
                 }
             }
             catch (Exception ex)
@@ -306,7 +306,7 @@ namespace PrintSetup.Help
         /// starts at "1"), while inner ones double the dash ("1..2" gives "1--2"). A null input
         /// ends up as "source.vid".
         /// </summary>
-        public static string ChnageChannelVersionCode(string versionCode)
+        public static string ChangeChannelVersionCode(string versionCode)
         {
             try
             {
