@@ -13,7 +13,7 @@ namespace PrintSetup
 
             // Load the saved choice first, because the two assignments below copy its language
             // code and culture name.
-            Common.SetupInfo.Current.LoadChangeLanuage();
+            Common.SetupInfo.Current.LoadChangeLanguage();
             Help.SettingService.Instance.LangCode = Common.SetupInfo.Current.LangCode;
             Help.SettingService.Instance.Language = Common.SetupInfo.Current.UICulture_Name;
         }

@@ -61,16 +61,16 @@ namespace PrintSetup.Common
 
         public string PackageName { get; set; } = "win.wonderful.printer";
 
-        public string SetupIndetifity { get; set; } = "Hai"; // 打包前缀
+        public string SetupIdentity { get; set; } = "Hai"; // 打包前缀
 
-        public string MainProhectName { get; set; } = "TorlaVex.PrinterDriver.exe"; // 需要占用的 运行中的应用名字
+        public string MainProjectName { get; set; } = "TorlaVex.PrinterDriver.exe"; // 需要占用的 运行中的应用名字
 
         public string AppRegPath { get; set; } = "HKEY_CURRENT_USER\\Software\\Wonderful\\WonderfulPrintDriver";
 
         private  string culture_Name = CultureInfo.CurrentUICulture.Name; // 当前语言
         private string langCode = CultureInfo.CurrentUICulture.TwoLetterISOLanguageName; // 当前语言 国家地区码
 
-        public string DownloadCdnHost { get; set; } = "https://downloads.example";// 安装包下载 Origin 域名
+        public string DownloadCdnHost { get; set; } = AliyunPackageHost;// 安装包下载 Origin 域名
 
         public string ConfigRole = "a"; //  灰度 服务配置  默认a
 
@@ -105,7 +105,7 @@ namespace PrintSetup.Common
             Role_OutermostFolder = "WonderfulPrintDriverConfig";   // 外层文件名字
             Role_InnerFileName = "PrintDriver-Official";// 内层文件名字 
 
-            MainProhectName = "TorlaVex.PrinterDriver.exe"; // 需要占用的 运行中的应用名字
+            MainProjectName = "TorlaVex.PrinterDriver.exe"; // 需要占用的 运行中的应用名字
 
             AccountFolder = "WonderfulPrintDriverInstaller";
             // 设置的一些默认数据
@@ -250,7 +250,7 @@ namespace PrintSetup.Common
             }
         }
 
-        public void LoadChangeLanuage() {
+        public void LoadChangeLanguage() {
             // 读取已保存的语言选择，不在列表中时保持当前语言
             try {
                 string path = Utils.CreatUserRoleFilePath(Help.SettingService.LanguageFileName, Role_OutermostFolder);
@@ -258,7 +258,7 @@ namespace PrintSetup.Common
                     return;
                 }
                 string saved = File.ReadAllText(path, Encoding.UTF8).Trim();
-                var language = GetLaunageChangeLocationData().FirstOrDefault(item => item.Language == saved);
+                var language = GetLanguageChangeLocationData().FirstOrDefault(item => item.Language == saved);
                 if (language != null) {
                     LangCode = language.Code;
                     UICulture_Name = language.Language;
@@ -267,7 +267,7 @@ namespace PrintSetup.Common
             }
         }
 
-        public List<PrintSetup.ViewModel.ArchiveLanguage> GetLaunageChangeLocationData() {
+        public List<PrintSetup.ViewModel.ArchiveLanguage> GetLanguageChangeLocationData() {
             var languages = new List<PrintSetup.ViewModel.ArchiveLanguage>();
 
             // 添加所有支持的语言

@@ -9,7 +9,7 @@ namespace PrintSetup.Help
 {
     public class LanguageHelper
     {
-        public static List<string> InneterLanguagesList = new List<string>() { "vi-VN", "tr-TR", "th-TH", "ru-RU", "pt-PT", "ko-KR", "ja-JP", "it-IT", "id-ID", "hi-IN", "fr-FR", "es-ES", "en-US", "de-DE", "bn-BD", "ar-SA" };
+        public static List<string> InnerLanguagesList = new List<string>() { "vi-VN", "tr-TR", "th-TH", "ru-RU", "pt-PT", "ko-KR", "ja-JP", "it-IT", "id-ID", "hi-IN", "fr-FR", "es-ES", "en-US", "de-DE", "bn-BD", "ar-SA" };
         /// <summary>
         /// Loads the resource dictionary anew on each call, and an unknown key returns "". If
         /// loading the chosen file fails, en-US is used. If that also fails, the exception escapes.
@@ -58,7 +58,7 @@ namespace PrintSetup.Help
 
                     // Matches on the language part only: "pt" gives "pt-PT", while "nl" is not
                     // listed and gives "en-US".
-                    return InneterLanguagesList.FirstOrDefault(code => code.Split('-')[0] == langCode) ?? "en-US";
+                    return InnerLanguagesList.FirstOrDefault(code => code.Split('-')[0] == langCode) ?? "en-US";
                 }
                 return langName;
             }

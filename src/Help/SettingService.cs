@@ -27,7 +27,7 @@ namespace PrintSetup.Help
             set
             {
                 language = value;
-                SetupInfo.Current.SaveHostExperimentValue(LanguageFileName, value); // 保存到 language.txt，下次启动由 SetupInfo.LoadChangeLanuage 读取
+                SetupInfo.Current.SaveHostExperimentValue(LanguageFileName, value); // 保存到 language.txt，下次启动由 SetupInfo.LoadChangeLanguage 读取
             }
         }
     }

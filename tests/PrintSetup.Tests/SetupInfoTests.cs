@@ -14,13 +14,13 @@ namespace PrintSetup.Tests
         public void SavedLanguageChoiceIsLoadedAndMappedToItsFile()
         {
             SettingService.Instance.Language = "zh-Hant";
-            SetupInfo.Current.LoadChangeLanuage();
+            SetupInfo.Current.LoadChangeLanguage();
             Assert.Equal("zh", SetupInfo.Current.LangCode);
             Assert.Equal("zh-Hant", SetupInfo.Current.UICulture_Name);
             Assert.Equal("zh-Hant", LanguageHelper.LangRdTrans(SetupInfo.Current.LangCode, SetupInfo.Current.UICulture_Name));
 
             SettingService.Instance.Language = "xx-YY";
-            SetupInfo.Current.LoadChangeLanuage();
+            SetupInfo.Current.LoadChangeLanguage();
             Assert.Equal("zh-Hant", SetupInfo.Current.UICulture_Name);
             File.Delete(Utils.CreatUserRoleFilePath(SettingService.LanguageFileName, SetupInfo.Current.Role_OutermostFolder));
         }
