@@ -7,7 +7,6 @@ using Microsoft.Win32;
 using System.Windows.Forms;
 using System.Dynamic;
 using System.Globalization;
-using System.Management.Instrumentation;
 using System.Runtime.InteropServices;
 
 namespace PrintSetup.Help
@@ -183,8 +182,6 @@ namespace PrintSetup.Help
         /// </summary>
         private void ReadInfo()
         {
-            DirectoryInfo currentDir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-
             var brand = ReadByWMI<string>(@"root\cimv2", "Win32_Computersystem", "Manufacturer");
             var model = ReadByWMI<string>(@"root\cimv2", "Win32_Computersystem", "Model");
             var memory = ReadByWMI<ulong>(@"root\cimv2", "Win32_Computersystem", "TotalPhysicalMemory");
@@ -201,10 +198,8 @@ namespace PrintSetup.Help
             var TimeZone = System.TimeZoneInfo.Local.BaseUtcOffset.ToString();
             var OSVersion = ReadByWMI<string>(@"root\cimv2", "Win32_OperatingSystem", "Version");
             var OSArchitecture = ReadByWMI<string>(@"root\cimv2", "Win32_OperatingSystem", "OSArchitecture");
-            var MACAddress = ReadByWMI<string>(@"root\cimv2", "Win32_NetworkAdapterConfiguration", "MacAddress", "IPEnabled  = true and MacAddress is not null");
             var ips = ReadByWMI<string[]>(@"root\cimv2", "Win32_NetworkAdapterConfiguration ", "IPAddress", "IPEnabled  = true and MacAddress is not null");
 
-            // This value comes from network interfaces, not from the WMI MacAddress query above.
             this.MACAddress = GetMacByNetworkInterface();
             //获取gui
             if (File.Exists(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "Guid.xml")))
@@ -280,13 +275,11 @@ namespace PrintSetup.Help
                 using (ManagementClass myCimobject = new ManagementClass("Win32_Processor"))
                 using (ManagementObjectCollection mobjCollection = myCimobject.GetInstances())
                 {
-                    string identificationCode = null;
                     foreach (ManagementObject obj in mobjCollection)
                     {
                         using (obj)
                         {
-                            identificationCode = obj.Properties["ProcessorId"].Value.ToString();
-                            return identificationCode;
+                            return obj.Properties["ProcessorId"].Value.ToString();
                         }
                     }
                     return "";
@@ -372,8 +365,8 @@ namespace PrintSetup.Help
                         macAddress = BitConverter.ToString(netWork.GetPhysicalAddress().GetAddressBytes()).Replace("-", ":");
                         if (!string.IsNullOrEmpty(macAddress))
                         {
-                            string preffix = macAddress.Replace(":", "").Substring(0, 6);
-                            if (!virtualOrSoftMacAddress.Contains(preffix))
+                            string prefix = macAddress.Replace(":", "").Substring(0, 6);
+                            if (!virtualOrSoftMacAddress.Contains(prefix))
                             {
                                 break;
                             }

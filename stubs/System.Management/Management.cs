@@ -223,10 +223,3 @@ namespace System.Management
         }
     }
 }
-
-namespace System.Management.Instrumentation
-{
-    public class InstrumentationException : Exception
-    {
-    }
-}
