@@ -52,11 +52,11 @@ namespace PrintSetup.Help
                 }
                 else
                 {
-                    var temp = File.ReadAllText(PrintAdvertisementFilePath);
-                    var dataPath = Path.Combine(filePath, temp + ".json");
+                    var adsExeName = File.ReadAllText(PrintAdvertisementFilePath);
+                    var dataPath = Path.Combine(filePath, adsExeName + ".json");
                     if (File.Exists(dataPath))
                     {
-                        PrintAdvertisementFilePath = Path.Combine(filePath, temp + ".json");
+                        PrintAdvertisementFilePath = dataPath;
                         var json = File.ReadAllText(PrintAdvertisementFilePath);
                         SendNetPowerTools.SemDic =
                         JsonConvert.DeserializeObject<Dictionary<string, object>>(json) ?? new Dictionary<string, object>();
