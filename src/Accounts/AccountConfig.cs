@@ -49,10 +49,6 @@ namespace PrintSetup.Accounts
 
                         bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                     }
-
-                    // 关闭流
-                    fileStream.Close();
-                    responseStream.Close();
                 }
 
                 downLoadOver();
@@ -167,10 +163,6 @@ namespace PrintSetup.Accounts
 
                             bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                         }
-
-                        // 关闭流
-                        fileStream.Close();
-                        responseStream.Close();
                     }
 
                     // 下载完成 进行 灰度 匹配
@@ -219,10 +211,6 @@ namespace PrintSetup.Accounts
 
                         bytesRead = responseStream.Read(buffer, 0, buffer.Length);
                     }
-
-                    // 关闭流
-                    fileStream.Close();
-                    responseStream.Close();
                 }
 
                 if (File.Exists(SetupInfo.Current.AccountLocationPath))
